@@ -393,6 +393,7 @@ internal static class ImeSharedAccess {
     /// touched.
     /// </summary>
     internal static void GrantSettingsRead(string path) {
+        if (Type.GetType("Mono.Runtime") != null) return;   // Mono: no file ACLs, nothing to grant
         if ((File.GetAttributes(path) & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
             throw new IOException("설정 읽기 권한은 일반 파일에만 부여할 수 있습니다.");
         FileSecurity security = File.GetAccessControl(path, AccessControlSections.Access);
@@ -407,6 +408,7 @@ internal static class ImeSharedAccess {
     /// Synchronize, which lets them wait on it but not modify it.
     /// </summary>
     internal static Mutex CreateTrayMutex(string name, out bool created) {
+        if (Type.GetType("Mono.Runtime") != null) return MonoTrayMutex(name, out created);
         var security = new MutexSecurity();
         using (var user = WindowsIdentity.GetCurrent())
             security.AddAccessRule(new MutexAccessRule(user.User, MutexRights.FullControl, AccessControlType.Allow));
@@ -418,6 +420,18 @@ internal static class ImeSharedAccess {
             MutexRights.Synchronize, AccessControlType.Allow));
         return new Mutex(true, name, out created, security);
     }
+    /// <summary>
+    /// Mono's named mutexes are seen by one process only, so an exclusive flock on a file named
+    /// after the mutex tells whether another tray runs. The lock lives as long as the process.
+    /// </summary>
+    private static Mutex MonoTrayMutex(string name, out bool created) {
+        trayLock = new FileStream(Path.Combine(Path.GetTempPath(), name.Replace('\\', '_') + ".lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        created = flock((int)trayLock.SafeFileHandle.DangerousGetHandle(), 6) == 0;   // LOCK_EX | LOCK_NB
+        return new Mutex(true, name);
+    }
+    private static FileStream trayLock;
+    [System.Runtime.InteropServices.DllImport("libc")] private static extern int flock(int descriptor, int operation);
 }
 
 internal static class DataFolder {

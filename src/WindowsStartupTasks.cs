@@ -19,7 +19,11 @@ namespace Dadeum
         {
             try
             {
-                service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                Type type;
+                try { type = Type.GetTypeFromProgID("Schedule.Service", true); }
+                // Mono has no COM activation: the stand-in from stubs/ takes the service's place.
+                catch (NotImplementedException) { type = typeof(ScheduleService); }
+                service = Activator.CreateInstance(type);
                 service.Connect();
                 folder = service.GetFolder("\\");
             }

@@ -321,7 +321,10 @@ namespace Dadeum
         {
             // The SID of the process's own Windows identity picks both the task name and the older
             // task name.
-            var sid = WindowsIdentity.GetCurrent().User.Value;
+            string sid;
+            // Mono has no Windows SID; the Unix user id stands in, as S-1-22-1-<uid>.
+            try { sid = WindowsIdentity.GetCurrent().User.Value; }
+            catch (NotImplementedException) { sid = "S-1-22-1-" + WindowsIdentity.GetCurrent().Token; }
             using (var live = new WindowsStartupTasks())
             {
                 var registration = new StartupRegistration(live, executable, sid);
