@@ -98,9 +98,10 @@ namespace Dadeum.Sync
             var ownDir = Path.Combine(folder, device);
             Directory.CreateDirectory(ownDir);
 
-            // Keep the previous time stamp unless the settings changed.
-            var updated = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+            // Keep the previous time stamp unless the settings changed. A device's first export
+            // has changed nothing yet, so it is the oldest and takes the others' settings.
             var previous = TryReadObject(Path.Combine(ownDir, "device.json"));
+            var updated = (previous == null ? DateTime.MinValue : DateTime.UtcNow).ToString("o", CultureInfo.InvariantCulture);
             if (previous != null && previous.ContainsKey("updated") && previous["updated"] is string
                 && Sorted(previous.ContainsKey("settings") ? previous["settings"] as Dictionary<string, object> : null) == Sorted(own))
                 updated = (string)previous["updated"];

@@ -24,10 +24,10 @@ namespace Dadeum.Tests
                 window.Show();
                 var choices = Field<ComboBox>(window, "choices");
                 Assert.True(Support.Pump(() => choices.Items.Count > 0), Field<Label>(window, "status").Text);
+                Assert.Contains("되요 → 돼요 · 사전 후보", choices.Items.Cast<object>().Select(i => (string)i));
                 choices.SelectedIndex = choices.Items.IndexOf("할수있다 → 할 수 있다 · 규칙 제안");
                 Field<Button>(window, "apply").PerformClick();
                 Assert.Equal("그렇게 되요 할 수 있다", chosen);
-                Assert.Contains("되요 → 돼요 · 사전 후보", choices.Items.Cast<object>().Select(i => (string)i));
             }
         }
 
