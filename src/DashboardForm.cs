@@ -37,7 +37,7 @@ namespace Dadeum
         readonly CheckBox startup = new CheckBox { Text = "로그인할 때 시작", AutoSize = true };
         readonly Label startupDetail = new Label { AutoSize = true, MaximumSize = new Size(460, 0) };
         readonly CheckBox syncEnabled = new CheckBox { Text = "동기화 사용", AutoSize = true };
-        readonly ComboBox syncFolder = new ComboBox { Width = 300 };
+        readonly ComboBox syncFolder = new ComboBox { Width = 220 };
         readonly TextBox syncLabel = new TextBox { Width = 200 };
         readonly Label syncStatus = new Label { AutoSize = true, MaximumSize = new Size(460, 0) };
         ImeSettingsSnapshot snapshot;
@@ -45,8 +45,11 @@ namespace Dadeum
         internal DashboardForm(TrayApplication app)
         {
             this.app = app;
-            Text = "다듬 설정"; ClientSize = new Size(500, 700); StartPosition = FormStartPosition.CenterScreen;
-            var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(10) };
+            Text = "다듬 설정"; ClientSize = new Size(980, 700); StartPosition = FormStartPosition.CenterScreen;
+            // IME settings on the left; start and sync on the right.
+            var panel = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 490, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(10) };
+            var side = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(10) };
+            Controls.Add(side);
             Controls.Add(panel);
             panel.Controls.Add(new Label { Text = "입력기 설정", AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
             foreach (PropertyInfo property in typeof(ImeSettings).GetProperties())
@@ -61,17 +64,17 @@ namespace Dadeum
             panel.Controls.Add(Row(null, Button("저장", Save), Button("다시 읽기", Reload), Button("파일에서 복원", Restore)));
             panel.Controls.Add(message);
 
-            panel.Controls.Add(new Label { Text = "시작", AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(0, 16, 0, 0) });
-            panel.Controls.Add(startup);
-            panel.Controls.Add(startupDetail);
+            side.Controls.Add(new Label { Text = "시작", AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
+            side.Controls.Add(startup);
+            side.Controls.Add(startupDetail);
             startup.Click += delegate { Startup(startup.Checked ? "enable" : "disable"); };
 
-            panel.Controls.Add(new Label { Text = "동기화", AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(0, 16, 0, 0) });
-            panel.Controls.Add(syncEnabled);
-            panel.Controls.Add(Row("폴더", syncFolder, Button("찾아보기…", Browse)));
-            panel.Controls.Add(Row("이 기기 이름", syncLabel));
-            panel.Controls.Add(Button("지금 동기화", SyncNow));
-            panel.Controls.Add(syncStatus);
+            side.Controls.Add(new Label { Text = "동기화", AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(0, 16, 0, 0) });
+            side.Controls.Add(syncEnabled);
+            side.Controls.Add(Row("폴더", syncFolder, Button("찾아보기…", Browse)));
+            side.Controls.Add(Row("이 기기 이름", syncLabel));
+            side.Controls.Add(Button("지금 동기화", SyncNow));
+            side.Controls.Add(syncStatus);
             syncEnabled.Checked = app.Settings.SyncEnabled == true;
             syncFolder.Items.AddRange(app.Sync.Candidates().Select(c => (object)c.path).ToArray());
             syncFolder.Text = app.Settings.SyncFolder ?? "";
