@@ -98,15 +98,6 @@ namespace Dadeum.Sync
             var ownDir = Path.Combine(folder, device);
             Directory.CreateDirectory(ownDir);
 
-            // Keep the previous time stamp unless the settings changed. A device's first export
-            // has changed nothing yet, so it is the oldest and takes the others' settings.
-            var previous = TryReadObject(Path.Combine(ownDir, "device.json"));
-            var updated = (previous == null ? DateTime.MinValue : DateTime.UtcNow).ToString("o", CultureInfo.InvariantCulture);
-            if (previous != null && previous.ContainsKey("updated") && previous["updated"] is string
-                && Sorted(previous.ContainsKey("settings") ? previous["settings"] as Dictionary<string, object> : null) == Sorted(own))
-                updated = (string)previous["updated"];
-            var ownTime = ParseTime(updated);
-
             // Read the other devices' folders.
             int skipped = 0;
             var peerWords = new List<string>();
@@ -131,13 +122,21 @@ namespace Dadeum.Sync
                     { "platform", Get(info, "platform") }, { "updated", Get(info, "updated") } });
                 var time = ParseTime(Get(info, "updated") as string);
                 var peerSettings = Get(info, "settings") as Dictionary<string, object>;
-                if (time.HasValue && peerSettings != null && (!ownTime.HasValue || time > ownTime)
-                    && (!newestTime.HasValue || time > newestTime))
+                if (time.HasValue && peerSettings != null && (!newestTime.HasValue || time > newestTime))
                 {
                     newest = peerSettings;
                     newestTime = time;
                 }
             }
+
+            // Keep the previous time stamp unless the settings changed. A device's first export into
+            // a folder that other devices use is the oldest, so it takes the others' settings.
+            var previous = TryReadObject(Path.Combine(ownDir, "device.json"));
+            var updated = (previous == null && newest != null ? DateTime.MinValue : DateTime.UtcNow).ToString("o", CultureInfo.InvariantCulture);
+            if (previous != null && previous.ContainsKey("updated") && previous["updated"] is string
+                && Sorted(previous.ContainsKey("settings") ? previous["settings"] as Dictionary<string, object> : null) == Sorted(own))
+                updated = (string)previous["updated"];
+            if (newest != null && !(newestTime > ParseTime(updated))) newest = null;
 
             // Append the words this device does not have yet.
             var words = File.Exists(wordsPath) ? ReadWords(wordsPath) : new List<string>();
