@@ -102,6 +102,13 @@ namespace Dadeum
 
         internal void Notice(string text) { message.Text = text ?? ""; }
 
+        /// WM_HOTKEY: the tray's Ctrl+Alt+F7, registered on this window's handle.
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == 0x0312) app.Proofread();
+            base.WndProc(ref m);
+        }
+
         /// <summary>
         /// Puts a snapshot on screen: its value, or the defaults when Load failed, which saving
         /// then writes over the broken file.

@@ -33,6 +33,9 @@ namespace Dadeum
             Dashboard = new DashboardForm(this);
             // The handle lets SyncRunner and the fetch post to the UI thread while the window is hidden.
             IntPtr handle = Dashboard.Handle;
+            // Ctrl+Alt+F7 (MOD_ALT | MOD_CONTROL) starts proofreading while the app with the selection is in front.
+            try { Native.RegisterHotKey(handle, 1, 0x0003, (uint)Keys.F7); }
+            catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException) { }
             if (prepared != null) Dashboard.Notice(prepared);
 
             var menu = new ContextMenuStrip();
@@ -41,7 +44,7 @@ namespace Dadeum
             menu.Items.Add("구독 사전 받기", null, delegate { ThreadPool.QueueUserWorkItem(_ => Post(UserDictionary.Fetch())); });
             menu.Items.Add("교정해 복사", null, delegate { Run(() => OnClipboard(ClipboardTools.Fix, "교정한 글을 복사했습니다.")); });
             menu.Items.Add("조합 정리", null, delegate { Run(() => OnClipboard(ClipboardTools.Compose, "조합을 정리해 복사했습니다.")); });
-            menu.Items.Add("선택 영역 맞춤법 검사", null, delegate { Proofread(); });
+            menu.Items.Add("선택 영역 맞춤법 검사 (Ctrl+Alt+F7)", null, delegate { Proofread(); });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("끝내기", null, delegate { icon.Visible = false; ExitThread(); });
             icon.ContextMenuStrip = menu;
@@ -80,7 +83,7 @@ namespace Dadeum
         /// Where UI Automation or user32 is missing (Mono), Show cannot even be compiled; the tray
         /// keeps running and the failure is shown like the host's own LastError.
         /// </summary>
-        void Proofread()
+        internal void Proofread()
         {
             try { ProofreadingHost.Show(Input, Focus); }
             catch (Exception error) { Input.LastError = "맞춤법 검사: " + error.Message; }

@@ -32,6 +32,18 @@ namespace Dadeum.Tests
         }
 
         [Fact]
+        public void HotkeyRunsTheTrayProofreadAndTheTrayKeepsRunning()
+        {
+            var app = new TrayApplication(false);
+            object[] hotkey = { Message.Create(app.Dashboard.Handle, 0x0312, (IntPtr)1, IntPtr.Zero) };
+            typeof(Form).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Dashboard, hotkey);
+            // No UI Automation or user32 here: the failure is shown on the dashboard.
+            Assert.StartsWith("맞춤법 검사", Field<Label>(app.Dashboard, "message").Text);
+            Field<NotifyIcon>(app, "icon").Dispose();
+            app.Dashboard.Dispose();
+        }
+
+        [Fact]
         public void FramesThatAreRefused()
         {
             Assert.Equal("abc", ProofreadingWindow.ReadFrame(new StringReader("abc\n"), 3));
