@@ -78,7 +78,8 @@ namespace Dadeum {
       string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "proofreading");
       // The strict UTF-8 decoders throw on invalid bytes, which ends the reader loop below.
       ProcessStartInfo start = new ProcessStartInfo(Path.Combine(root, "dadeum-proofread.exe"), "--serve --rules --dictionary \"" + Path.Combine(root, "data") + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = new UTF8Encoding(false, true), StandardErrorEncoding = new UTF8Encoding(false, true) };
-      worker = Process.Start(start); Process process = worker; ThreadPool.QueueUserWorkItem((_) => {
+      // The error stream is read and dropped, so a checker's log can't fill its pipe and block it.
+      worker = Process.Start(start); Process process = worker; process.StandardError.BaseStream.CopyToAsync(Stream.Null); ThreadPool.QueueUserWorkItem((_) => {
         // Malformed JSON or an oversized frame throws and ends the loop silently. Replies are
         // dropped once the form is disposed or the lease is stale.
         try { JavaScriptSerializer parser = new JavaScriptSerializer { MaxJsonLength = 262144, RecursionLimit = 32 }; string line; while ((line = ReadFrame(process.StandardOutput, 262144)) != null) { ProofReply reply = parser.Deserialize<ProofReply>(line); if (IsDisposed) break; BeginInvoke(new Action(() => { if (generation == lease) Received(reply); })); } } catch { }

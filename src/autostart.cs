@@ -679,9 +679,10 @@ namespace Dadeum
             startInfo.Arguments = builder.ToString();
             using (var process = System.Diagnostics.Process.Start(startInfo))
             {
-                // Reads stdout to the end before the timed wait, so the timeout counts from when
-                // the helper closes its output.
-                var output = process.StandardOutput.ReadToEnd();
+                // Both streams are read in the background, so the timeout counts from the start
+                // and a helper writing much to stderr doesn't block on a full pipe.
+                var output = process.StandardOutput.ReadToEndAsync();
+                process.StandardError.BaseStream.CopyToAsync(System.IO.Stream.Null);
                 if (!process.WaitForExit(timeoutMilliseconds))
                 {
                     try { process.Kill(); } catch { }
@@ -690,7 +691,7 @@ namespace Dadeum
                 // Exit code 2 is an argument error; other non-zero codes still return the output
                 // for the Report's ok and error fields to explain.
                 if (process.ExitCode == 2) throw new InvalidOperationException("dadeum-sync 인자 오류");
-                return output;
+                return output.GetAwaiter().GetResult();
             }
         }
 

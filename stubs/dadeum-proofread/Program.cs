@@ -1,7 +1,8 @@
 // Stand-in for the bundled proofreading checker proofreading/dadeum-proofread.exe, which is not
 // part of this project. It finds suggestions for real, with the program's public Spacing rules
 // and the word list data/words.txt in its data folder, and speaks the NDJSON protocol that
-// ProofreadingWindow uses: one JSON object per line, UTF-8, over stdin and stdout.
+// ProofreadingWindow uses: one JSON object per line, UTF-8, over stdin and stdout. With
+// DADEUM_PROOFREAD_TRACE set, it logs each word it looks at to stderr, as a checker's log does.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -29,6 +30,7 @@ namespace Dadeum.Proofread {
     private static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 262144, RecursionLimit = 32 };
     private static readonly HashSet<string> cancelled = new HashSet<string>();
     private static List<KeyValuePair<string, string>> words;
+    private static readonly bool trace = Environment.GetEnvironmentVariable("DADEUM_PROOFREAD_TRACE") != null;
 
     public static int Main(string[] args) {
       if (args.Length != 4 || args[0] != "--serve" || args[1] != "--rules" || args[2] != "--dictionary") {
@@ -103,6 +105,7 @@ namespace Dadeum.Proofread {
         if (checkedWords == MaxWords || diagnostics.Count == MaxDiagnostics) { limited = true; break; }
         checkedWords++;
         string word = text.Substring(i, j - i);
+        if (trace) Console.Error.WriteLine("dadeum-proofread: " + r.request_id + " " + i + " " + word);
         // Candidates for this word, the longer span first: the rule one covers the whole word,
         // the dictionary one only the listed wrong form at its start (longest entry first).
         List<Tuple<int, string, string>> candidates = new List<Tuple<int, string, string>>();

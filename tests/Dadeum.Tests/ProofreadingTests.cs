@@ -32,6 +32,24 @@ namespace Dadeum.Tests
         }
 
         [Fact]
+        public void ACheckerLoggingToItsErrorStreamStillAnswers()
+        {
+            var request = new ProofRequest { request_id = "r", document_id = "d", revision = "1", text = string.Concat(Enumerable.Repeat("나무 ", 3000)) + "할수있다", protected_words = new string[0] };
+            Environment.SetEnvironmentVariable("DADEUM_PROOFREAD_TRACE", "1");
+            try
+            {
+                using (var window = new ProofreadingWindow(request, () => true, value => true))
+                {
+                    window.Show();
+                    var choices = Field<ComboBox>(window, "choices");
+                    Assert.True(Support.Pump(() => choices.Items.Count > 0), Field<Label>(window, "status").Text);
+                    Assert.Equal("할수있다 → 할 수 있다 · 규칙 제안", choices.Items[0]);
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("DADEUM_PROOFREAD_TRACE", null); }
+        }
+
+        [Fact]
         public void HotkeyRunsTheTrayProofreadAndTheTrayKeepsRunning()
         {
             var app = new TrayApplication(false);

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Dadeum.Tests
@@ -55,6 +58,24 @@ namespace Dadeum.Tests
             Assert.False(settings.SemicolonShortcut);
             Assert.True(settings.SpaceUndo);
             Assert.Equal(0, runner.ApplyPortableSettings(null));
+        }
+
+        [Fact]
+        public void AStalledOrChattyHelperDoesNotHang()
+        {
+            string script = Path.Combine(Support.TempFolder(), "dadeum-sync");
+            var runner = new SyncRunner(null, new Settings(), null, "words.txt", script);
+            // A helper that never answers nor closes its output is given up after its 5 seconds.
+            File.WriteAllText(script, "#!/bin/sh\nexec sleep 600\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            var stalled = Task.Run(() => runner.Candidates());
+            Assert.True(stalled.Wait(20000));
+            Assert.Empty(stalled.Result);
+            // Much text on the error stream before the answer doesn't block the helper.
+            File.WriteAllText(script, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\necho '[{\"label\":\"공유\",\"path\":\"/srv/share\"}]'\n");
+            var chatty = Task.Run(() => runner.Candidates());
+            Assert.True(chatty.Wait(20000));
+            Assert.Equal("/srv/share", chatty.Result.Single().path);
         }
     }
 }
