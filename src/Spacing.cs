@@ -19,8 +19,7 @@ namespace Dadeum {
         /// </summary>
         public const int MaxLength = 256;
         /// <summary>
-        /// Nieun and Rieul are the final-consonant indexes that Final yields for ㄴ and ㄹ; the
-        /// handlers compare against the literals 4 and 8.
+        /// Nieun and Rieul are the final-consonant indexes that Final yields for ㄴ and ㄹ.
         /// </summary>
         const int Nieun = 4;
         const int Rieul = 8;
@@ -147,7 +146,7 @@ namespace Dadeum {
                 case '야': any |= Eoya(w, i, marks); break;
                 case '테': case '텐': any |= Te(w, i, marks); break;
                 case '리': any |= Ri(w, i, marks); break;
-                case '뻔': any |= After(w, i, marks, 8, "ko-space-ppeon"); break;
+                case '뻔': any |= After(w, i, marks, Rieul, "ko-space-ppeon"); break;
                 case '중': any |= Jung(w, i, marks); break;
                 case '게': any |= Ge(w, i, marks); break;
                 }
@@ -164,7 +163,7 @@ namespace Dadeum {
             if (previous < 0) return At(w, 1, "있") && Mark(marks, 1, "ko-space-su");
             char before = w[previous];
             // 수 needs an ㄹ-final syllable before it, such as 할 or 볼, that is not in SuNouns.
-            if (Final(before) != 8 || Contains(SuNouns, before)) return false;
+            if (Final(before) != Rieul || Contains(SuNouns, before)) return false;
             int next = i + 1;
             // A bare 수 that ends the word, as in 할수, splits only after a SuStems syllable.
             if (next == w.Length) return Contains(SuStems, before) && Mark(marks, i, "ko-space-su");
@@ -207,7 +206,7 @@ namespace Dadeum {
             if (i == 0) return apart;
             // Only an ㄴ or ㄹ final on the syllable before lets 것/거 itself be split.
             int before = Final(w[i - 1]);
-            if (before != 4 && before != 8 || EndsWithListed(w, i, nouns)) return apart;
+            if (before != Nieun && before != Rieul || EndsWithListed(w, i, nouns)) return apart;
             // 뒷말을 띄우지 않았다면 '것·거' 뒤에는 아는 조사나 어미만 온다.
             if (!apart && next < w.Length && !Tail(w, next, tails)) return false;
             // 두 글자 단어는 아는 어간으로 시작할 때만 띄운다.
@@ -224,14 +223,14 @@ namespace Dadeum {
             if (At(w, i + 1, "문")) return Mark(marks, i, "ko-space-ttaemun");
             // Otherwise 때 needs an ㄹ final before it and must end the word or be followed by
             // exactly one TtaeTails entry, so 갈때는 becomes 갈 때는.
-            if (Final(w[i - 1]) == 8 && !EndsWithListed(w, i, TtaeNouns)
+            if (Final(w[i - 1]) == Rieul && !EndsWithListed(w, i, TtaeNouns)
                 && (i + 1 == w.Length || Tail(w, i + 1, TtaeTails))) return Mark(marks, i, "ko-space-ttae");
             return false;
         }
 
         // '-ㄹ 줄 알-/모르-'. '줄'과 뒤따르는 동사를 띄운다.
         static bool Jul(string w, int i, string[] marks) {
-            if (i == 0 || Final(w[i - 1]) != 8) return false;
+            if (i == 0 || Final(w[i - 1]) != Rieul) return false;
             // Verb searches from i+1, so a real match is never 0, and 0 can safely mean none: 할줄몰라
             // becomes 할 줄 몰라.
             int verb = Verb(w, i + 1, JulParticles, JulVerbs);
@@ -252,7 +251,7 @@ namespace Dadeum {
             if (i == 0) return false;
             int c = Final(w[i - 1]);
             // 할듯 becomes 할 듯, while 반듯 matches DeutNouns and is left alone.
-            return (c == 4 || c == 8) && !EndsWithListed(w, i, DeutNouns) && Mark(marks, i, "ko-space-deut");
+            return (c == Nieun || c == Rieul) && !EndsWithListed(w, i, DeutNouns) && Mark(marks, i, "ko-space-deut");
         }
 
         // '-아야/-어야' 뒤에 오는 '하다·되다'를 띄운다.
@@ -270,7 +269,7 @@ namespace Dadeum {
         // '-ㄹ 테-'와 '-ㄹ 텐데'를 띄운다. '이를테면'은 건드리지 않는다.
         static bool Te(string w, int i, string[] marks) {
             // 이를테면 is excluded through TeNouns before any tail is tested.
-            if (i == 0 || Final(w[i - 1]) != 8 || EndsWithListed(w, i, TeNouns)) return false;
+            if (i == 0 || Final(w[i - 1]) != Rieul || EndsWithListed(w, i, TeNouns)) return false;
             // 텐 needs 데 next, and 테 needs the rest of the word to be exactly one TeTails entry, so
             // 할테니 becomes 할 테니.
             bool ok = w[i] == '텐' ? At(w, i + 1, "데") : Tail(w, i + 1, TeTails);
@@ -281,7 +280,7 @@ namespace Dadeum {
         static bool Ri(string w, int i, string[] marks) {
             // RiNouns holds syllables such as 멀 and 달, because in 멀리 or 달리 the 리 belongs to the
             // word.
-            if (i == 0 || Final(w[i - 1]) != 8 || Contains(RiNouns, w[i - 1])) return false;
+            if (i == 0 || Final(w[i - 1]) != Rieul || Contains(RiNouns, w[i - 1])) return false;
             foreach (string p in RiParticles) {
                 int e = i + 1 + p.Length;
                 // A particle is required, so 리 directly followed by 없 is not split; e is where the
@@ -315,7 +314,7 @@ namespace Dadeum {
 
         // 앞 글자의 받침이 final이면 띄운다(예: '-ㄹ 뻔').
         static bool After(string w, int i, string[] marks, int final, string id) {
-            // Splits passes final 8 (ㄹ) for 뻔, so 죽을뻔 becomes 죽을 뻔.
+            // Splits passes Rieul (ㄹ) for 뻔, so 죽을뻔 becomes 죽을 뻔.
             return i > 0 && Final(w[i - 1]) == final && Mark(marks, i, id);
         }
 
