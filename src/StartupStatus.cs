@@ -2,12 +2,6 @@
  * Holds the app's start-with-Windows state as plain settable properties with no logic of their
  * own; callers fill in and read each value, and nothing here checks or derives them.
  */
-using System.Collections.Concurrent;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace Dadeum {
     internal sealed class StartupStatus {
         public bool Enabled { get; set; }

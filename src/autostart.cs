@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.Serialization.Json;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
@@ -97,11 +96,9 @@ namespace Dadeum
 
         internal bool LegacyTaskOn()
         {
-            DateTime ignored;
-            int ignoredResult;
             // The run time and result are read only to satisfy the interface; a null XML means
             // there is no older task for this SID.
-            var xml = tasks.Read(LegacyTaskPrefix + sid, out ignored, out ignoredResult);
+            var xml = tasks.Read(LegacyTaskPrefix + sid, out _, out _);
             if (xml == null) return false;
             var doc = Parse(xml);
             // Only the literal text "false" turns the task off, so a missing Enabled element
@@ -162,7 +159,7 @@ namespace Dadeum
         /// </summary>
         internal string BuildXml()
         {
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { OmitXmlDeclaration = true }))
             {
                 writer.WriteStartElement("Task", Namespace);
@@ -435,7 +432,7 @@ namespace Dadeum
         internal DateTime? LastRun;
 
         internal SyncRunner(TrayApplication app, Settings settings, PreferenceStore store, string wordsPath)
-            : this(app, settings, store, wordsPath, System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "dadeum-sync.exe"))
+            : this(app, settings, store, wordsPath, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dadeum-sync.exe"))
         { }
 
         internal SyncRunner(TrayApplication app, Settings settings, PreferenceStore store,
@@ -448,7 +445,7 @@ namespace Dadeum
             this.helper = helper;
         }
 
-        internal bool Available { get { return System.IO.File.Exists(helper); } }
+        internal bool Available { get { return File.Exists(helper); } }
 
         /// <summary>
         /// SyncEnabled is compared with true, so an unset value counts as off, as does an empty
@@ -467,7 +464,7 @@ namespace Dadeum
                     // becomes "0a", and the result is saved so the ID stays the same across runs.
                     var bytes = new byte[8];
                     using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(bytes);
-                    var sb = new System.Text.StringBuilder();
+                    var sb = new StringBuilder();
                     foreach (var b in bytes) sb.Append(b.ToString("x2"));
                     settings.SyncDeviceId = sb.ToString();
                     settings.Save();
@@ -479,7 +476,7 @@ namespace Dadeum
         /// <summary>
         /// Falls back to the machine name when no label is set.
         /// </summary>
-        internal string Label { get { return string.IsNullOrEmpty(settings.SyncLabel) ? System.Environment.MachineName : settings.SyncLabel; } }
+        internal string Label { get { return string.IsNullOrEmpty(settings.SyncLabel) ? Environment.MachineName : settings.SyncLabel; } }
 
         internal List<Candidate> Candidates()
         {
@@ -576,7 +573,7 @@ namespace Dadeum
             if (report.exported) parts.Add("내 변경 올림");
             if (parts.Count == 0) parts.Add("바뀐 것 없음");
             var peers = report.peers == null ? 0 : report.peers.Count;
-            var line = System.DateTime.Now.ToString("M/d HH:mm") + " " + reason + " · "
+            var line = DateTime.Now.ToString("M/d HH:mm") + " " + reason + " · "
                 + string.Join(" · ", parts)
                 + " · " + (peers == 0 ? "다른 기기 없음" : "다른 기기 " + peers + "대");
             if (report.skipped_files > 0) line += " · 읽지 못한 파일 " + report.skipped_files;
@@ -604,7 +601,7 @@ namespace Dadeum
             var device = DeviceId;
             var label = Label;
             var portable = PortableSettingsJson();
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 string line;
                 Report report = null;
@@ -612,23 +609,23 @@ namespace Dadeum
                 {
                     // Pending changes are flushed first so the export is current.
                     store.FlushNow();
-                    var settingsFile = System.IO.Path.Combine(Settings.DirectoryPath, "sync-settings.tmp.json");
+                    var settingsFile = Path.Combine(Settings.DirectoryPath, "sync-settings.tmp.json");
                     // The settings are passed through a file, written as UTF-8 without a BOM,
                     // rather than on the command line.
-                    System.IO.File.WriteAllText(settingsFile, portable, new System.Text.UTF8Encoding(false));
+                    File.WriteAllText(settingsFile, portable, new UTF8Encoding(false));
                     // The helper gets 30 seconds to respond; its stdout has to be a Report in
                     // JSON.
                     var json = Run(new[] { "--folder", folder, "--words", wordsPath,
                         "--device", device, "--label", label, "--platform", "windows",
                         "--settings", settingsFile }, 30000);
                     report = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Report>(json);
-                    if (report == null) throw new System.IO.InvalidDataException("empty report");
+                    if (report == null) throw new InvalidDataException("empty report");
                     line = report.ok ? Describe(report, reason)
-                        : System.DateTime.Now.ToString("M/d HH:mm") + " 실패: " + report.error;
+                        : DateTime.Now.ToString("M/d HH:mm") + " 실패: " + report.error;
                 }
                 catch (Exception error)
                 {
-                    line = System.DateTime.Now.ToString("M/d HH:mm") + " 실패: " + error.Message;
+                    line = DateTime.Now.ToString("M/d HH:mm") + " 실패: " + error.Message;
                 }
                 // running is cleared before the UI callback is queued, so a new run may begin
                 // while this result is still being applied.
@@ -645,7 +642,7 @@ namespace Dadeum
                         if (report.words_changed) store.ReloadFromDisk();
                         if (report.imported_settings > 0 && ApplyPortableSettings(report.settings) > 0)
                             app.ApplySettings();
-                        LastRun = System.DateTime.Now;
+                        LastRun = DateTime.Now;
                     }
                     Status = line;
                     // The status line is saved to settings on every run, so failures are recorded
@@ -660,14 +657,14 @@ namespace Dadeum
 
         string Run(string[] arguments, int timeoutMilliseconds)
         {
-            var startInfo = new System.Diagnostics.ProcessStartInfo(helper);
+            var startInfo = new ProcessStartInfo(helper);
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
-            startInfo.StandardOutputEncoding = System.Text.Encoding.UTF8;
-            startInfo.StandardErrorEncoding = System.Text.Encoding.UTF8;
-            var builder = new System.Text.StringBuilder();
+            startInfo.StandardOutputEncoding = Encoding.UTF8;
+            startInfo.StandardErrorEncoding = Encoding.UTF8;
+            var builder = new StringBuilder();
             foreach (var argument in arguments)
             {
                 // Each argument is quoted. Backslashes before a quote are doubled and the quote
@@ -677,12 +674,12 @@ namespace Dadeum
                 builder.Append('"').Append(System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(argument, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1")).Append('"');
             }
             startInfo.Arguments = builder.ToString();
-            using (var process = System.Diagnostics.Process.Start(startInfo))
+            using (var process = Process.Start(startInfo))
             {
                 // Both streams are read in the background, so the timeout counts from the start
                 // and a helper writing much to stderr doesn't block on a full pipe.
                 var output = process.StandardOutput.ReadToEndAsync();
-                process.StandardError.BaseStream.CopyToAsync(System.IO.Stream.Null);
+                process.StandardError.BaseStream.CopyToAsync(Stream.Null);
                 if (!process.WaitForExit(timeoutMilliseconds))
                 {
                     try { process.Kill(); } catch { }
