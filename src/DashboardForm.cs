@@ -57,7 +57,7 @@ namespace Dadeum
                 Control field = property.PropertyType == typeof(bool) ? new CheckBox { Text = Captions[property.Name], AutoSize = true }
                     : property.PropertyType == typeof(int) ? new NumericUpDown { Maximum = int.MaxValue, Width = 80 }
                     : Choices.ContainsKey(property.Name) ? new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DataSource = Choices[property.Name], Width = 160 }
-                    : (Control)new TextBox { Width = 300 };
+                    : new TextBox { Width = 300 };
                 fields[property] = field;
                 panel.Controls.Add(field is CheckBox ? field : Row(Captions[property.Name], field));
             }
@@ -137,7 +137,7 @@ namespace Dadeum
                     : field.Value is NumericUpDown ? (int)((NumericUpDown)field.Value).Value
                     : field.Value is ComboBox ? ((ComboBox)field.Value).SelectedItem
                     : field.Key.PropertyType == typeof(string[]) ? field.Value.Text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray()
-                    : (object)field.Value.Text;
+                    : field.Value.Text;
                 field.Key.SetValue(value, current, null);
             }
             return value;

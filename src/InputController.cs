@@ -84,9 +84,8 @@ namespace Dadeum
         /// The focus of the thread that owns the window; a failed call is an exception.
         internal static GuiThreadInfo GetFocus(IntPtr window)
         {
-            uint process;
             var info = new GuiThreadInfo { Size = Marshal.SizeOf(typeof(GuiThreadInfo)) };
-            if (!GetGUIThreadInfo(GetWindowThreadProcessId(window, out process), ref info)) throw new System.ComponentModel.Win32Exception();
+            if (!GetGUIThreadInfo(GetWindowThreadProcessId(window, out _), ref info)) throw new System.ComponentModel.Win32Exception();
             return info;
         }
     }

@@ -97,7 +97,7 @@ static class UserDictionary
         get
         {
             // UTC is used so that FetchIfDue can compare against DateTime.UtcNow.
-            try { return File.Exists(SubscriptionPath) ? (DateTime?)File.GetLastWriteTimeUtc(SubscriptionPath) : null; }
+            try { return File.Exists(SubscriptionPath) ? File.GetLastWriteTimeUtc(SubscriptionPath) : null; }
             catch { return null; }
         }
     }
